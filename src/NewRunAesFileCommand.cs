@@ -32,10 +32,6 @@ namespace SecureScripting
                     InputFile));
             }
 
-            // Get the path of the current assembly and set the current directory to it.
-            var currDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            Directory.SetCurrentDirectory(currDir);
-
             byte[] hmac, salt, iv, encryptedScript;
             using (var fs = new FileStream(InputFile, FileMode.Open))
             {
@@ -48,6 +44,10 @@ namespace SecureScripting
                 encryptedScript = new byte[fs.Length - fs.Position];
                 fs.Read(encryptedScript, 0, encryptedScript.Length);
             }
+
+            // Get the path of the current assembly and set the current directory to it.
+            var currDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            Directory.SetCurrentDirectory(currDir);
 
             var crypto = new AesCrypto();
                 
