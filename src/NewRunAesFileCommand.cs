@@ -51,18 +51,17 @@ namespace SecureScripting
 
             var crypto = new AesCrypto();
                 
-            string script;
+            string script = null;
             try
             {
                 script = crypto.DecryptScript(encryptedScript, Passphrase, salt, iv);
             }
-            catch (CryptographicException ex)
+            catch (CryptographicException)
             {
-                ThrowTerminatingError(new ErrorRecord(ex, "DecryptionFailed", ErrorCategory.SecurityError, null));
-                return;
+                // Reported as a failed HMAC check below, so that a bad padding can't be told apart from a bad HMAC.
             }
             
-            if (!crypto.VerifyHmac(script, hmac, Passphrase))
+            if (script == null || !crypto.VerifyHmac(script, hmac, Passphrase))
             {
                 ThrowTerminatingError(new ErrorRecord(
                     new SecurityException("HMAC verification failed. Script may have been tampered with."),

@@ -81,8 +81,8 @@ namespace SecureScripting.Tests
             Assert.False(File.Exists(marker));
 
             aes = Encrypt("'hello'");
-            Assert.Contains(ErrorId(() => Run("New-RunAesFile", ("InputFile", aes), ("Passphrase", "wrong"))),
-                new[] { "DecryptionFailed", "HmacVerificationFailed" });
+            Assert.Equal("HmacVerificationFailed",
+                ErrorId(() => Run("New-RunAesFile", ("InputFile", aes), ("Passphrase", "wrong"))));
         }
     }
 }
