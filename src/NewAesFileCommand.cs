@@ -4,7 +4,7 @@ using System.Management.Automation;
 namespace SecureScripting
 {
     [Cmdlet(VerbsCommon.New, "AesFile")]
-    public class NewAesFileCommand : Cmdlet
+    public class NewAesFileCommand : PSCmdlet
     {
         [Parameter(Mandatory = true, Position = 0)]
         public string InputFile { get; set; }
@@ -14,6 +14,7 @@ namespace SecureScripting
 
         protected override void ProcessRecord()
         {
+            InputFile = GetUnresolvedProviderPathFromPSPath(InputFile);
             if (!File.Exists(InputFile))
             {
                 ThrowTerminatingError(new ErrorRecord(

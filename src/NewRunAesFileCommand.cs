@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 namespace SecureScripting
 {
     [Cmdlet(VerbsCommon.New, "RunAesFile")]
-    public class NewRunAesFileCommand : Cmdlet
+    public class NewRunAesFileCommand : PSCmdlet
     {
         [Parameter(Mandatory = true, Position = 0)]
         public string InputFile { get; set; }
@@ -23,6 +23,7 @@ namespace SecureScripting
 
         protected override void ProcessRecord()
         {
+            InputFile = GetUnresolvedProviderPathFromPSPath(InputFile);
             if (!File.Exists(InputFile))
             {
                 ThrowTerminatingError(new ErrorRecord(

@@ -11,11 +11,12 @@ namespace SecureScripting.Tests
     {
         private readonly string dir = Directory.CreateTempSubdirectory("SecureScripting").FullName;
 
-        private static object[] Run(string command, params (string Name, object Value)[] parameters)
+        private object[] Run(string command, params (string Name, object Value)[] parameters)
         {
             using (var ps = PowerShell.Create())
             {
-                ps.AddCommand("Import-Module").AddParameter("Assembly", typeof(NewAesKeyCommand).Assembly).Invoke();
+                ps.AddCommand("Import-Module").AddParameter("Assembly", typeof(NewAesKeyCommand).Assembly)
+                    .AddStatement().AddCommand("Set-Location").AddParameter("Path", dir).Invoke();
                 ps.Commands.Clear();
                 ps.AddCommand(command);
                 foreach (var (name, value) in parameters)
@@ -55,8 +56,7 @@ namespace SecureScripting.Tests
         [Fact]
         public void RunAesFileRunsEncryptedScriptWithParameters()
         {
-            Directory.SetCurrentDirectory(dir);
-            File.WriteAllText("sum.ps1", "param($A, $B) $A + $B");
+            File.WriteAllText(Path.Combine(dir, "sum.ps1"), "param($A, $B) $A + $B");
             Run("New-AesFile", ("InputFile", "sum.ps1"), ("Passphrase", "secret"));
 
             var output = Run("New-RunAesFile", ("InputFile", "sum.aes"), ("Passphrase", "secret"),
