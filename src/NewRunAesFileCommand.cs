@@ -141,7 +141,8 @@ namespace SecureScripting
             }
             else if (userName.Contains("@"))
             {
-                domain = userName.Split('@')[1];
+                // A user principal name (user@domain) is passed whole: the logon takes it only with no domain.
+                domain = null;
             }
 
             // Base64 encode the script to handle special characters
