@@ -187,8 +187,9 @@ namespace SecureScripting
                     process.StartInfo.Domain = domain;
 
                     process.Start();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string error = errorTask.Result;
                     process.WaitForExit();
 
                     if (!string.IsNullOrEmpty(output))
