@@ -104,7 +104,7 @@ namespace SecureScripting
                 ps.AddScript(script);
                 if (scriptParameters != null)
                 {
-                    foreach (System.Collections.DictionaryEntry param in ScriptParameters)
+                    foreach (System.Collections.DictionaryEntry param in scriptParameters)
                     {
                         ps.AddParameter(param.Key.ToString(), param.Value);
                     }
